@@ -252,7 +252,7 @@ namespace GALREVAN.RatingService.Apis
 
                 if (userId != null && userId != Guid.Empty)
                 {
-                    requestModel.ObjectId = userId;
+                    requestModel.UserId = userId;
                 }
 
                 var result = await _rateDetailsService.GetAllAsync(applicationIdentity, requestModel);
