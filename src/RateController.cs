@@ -44,7 +44,7 @@ namespace GALREVAN.RatingService.Apis
             return await ExecuteFunction(async (actor, applicationId) =>
             {
                 var applicationIdentity = applicationId ?? actor.ApplicationId;
-                var result = await _ratingService.FindAsync(applicationIdentity, id);
+                var result = await _rateDetailsService.FindAsync(id);
                 return result;
             });
         }
@@ -182,7 +182,7 @@ namespace GALREVAN.RatingService.Apis
             return await ExecuteFunction(async (actor, applicationId) =>
             {
                 var applicationIdentity = applicationId ?? actor.ApplicationId;
-                var requestModel = Newtonsoft.Json.JsonConvert.DeserializeObject<RateDetailQueryModel>(filter);
+                var requestModel = Newtonsoft.Json.JsonConvert.DeserializeObject<RateDetailQueryModel>(filter) ?? new RateDetailQueryModel();
 
                 requestModel.Sort = sort;
                 requestModel.PageSize = size;
@@ -241,7 +241,7 @@ namespace GALREVAN.RatingService.Apis
             return await ExecuteFunction(async (actor, applicationId) =>
             {
                 var applicationIdentity = applicationId ?? actor.ApplicationId;
-                var requestModel = System.Text.Json.JsonSerializer.Deserialize<RateDetailQueryModel>(filter);
+                var requestModel = System.Text.Json.JsonSerializer.Deserialize<RateDetailQueryModel>(filter) ?? new RateDetailQueryModel();
                 requestModel.PageSize = size;
                 requestModel.CurrentPage = page;
                 requestModel.Sort = sort;

@@ -134,10 +134,11 @@ namespace GALREVAN.RatingService.Tests
         }
 
         [Fact]
-        public async Task GetByIdGivesTheSummaryOfThatId()
+        public async Task GetByIdGivesThatRateDetail()
         {
-            await Rate(_user, 4);
-            AssertSummary(await Send("GET", $"api/v1/rates/{_object}"), 1, 4);
+            var id = (await Rate(_user, 4)).GetProperty("id").GetGuid();
+            var data = (await Send("GET", $"api/v1/rates/{id}")).GetProperty("data");
+            Assert.Equal(4, data.GetProperty("ratePoint").GetInt32());
         }
 
         [Fact]
