@@ -68,30 +68,30 @@ namespace GALREVAN.RatingService.Apis
         {
             return await ExecuteFunction(async (actor, applicationId) =>
             {
-                var RateDetail = await _rateDetailsService.FindAsync(id);
+                var rateDetail = await _rateDetailsService.FindAsync(id);
 
-                if (RateDetail == null)
+                if (rateDetail == null)
                 {
                     throw new ArgumentException("RateDetailNotFound");
                 }
 
                 if (model.ObjectId != null && model.ObjectId != Guid.Empty)
                 {
-                    RateDetail.ObjectId = model.ObjectId.Value;
+                    rateDetail.ObjectId = model.ObjectId.Value;
                 }
 
                 if (!string.IsNullOrWhiteSpace(model.ObjectType))
                 {
-                    RateDetail.ObjectType = model.ObjectType;
+                    rateDetail.ObjectType = model.ObjectType;
                 }
 
                 if (model.RatePoint.HasValue)
                 {
-                    RateDetail.RatePoint = model.RatePoint.Value;
+                    rateDetail.RatePoint = model.RatePoint.Value;
                 }
 
                 var applicationIdentity = applicationId ?? actor.ApplicationId;
-                var result = await _rateDetailsService.SaveAsync(applicationIdentity, actor.UserId, RateDetail);
+                var result = await _rateDetailsService.SaveAsync(applicationIdentity, actor.UserId, rateDetail);
                 return result;
             });
         }
@@ -293,30 +293,30 @@ namespace GALREVAN.RatingService.Apis
         {
             return await ExecuteFunction(async (actor, applicationId) =>
             {
-                var RateDetail = await _rateDetailsService.FindAsync(id);
+                var rateDetail = await _rateDetailsService.FindAsync(id);
 
-                if (RateDetail == null)
+                if (rateDetail == null)
                 {
                     throw new ArgumentException("RateDetailNotFound");
                 }
 
                 if (model.ObjectId != null && model.ObjectId != Guid.Empty)
                 {
-                    RateDetail.ObjectId = model.ObjectId.Value;
+                    rateDetail.ObjectId = model.ObjectId.Value;
                 }
 
                 if (!string.IsNullOrWhiteSpace(model.ObjectType))
                 {
-                    RateDetail.ObjectType = model.ObjectType;
+                    rateDetail.ObjectType = model.ObjectType;
                 }
 
                 if (model.RatePoint.HasValue)
                 {
-                    RateDetail.RatePoint = model.RatePoint.Value;
+                    rateDetail.RatePoint = model.RatePoint.Value;
                 }
 
                 var applicationIdentity = applicationId ?? actor.ApplicationId;
-                var result = await _rateDetailsService.SaveAsync(applicationIdentity, actor.UserId, RateDetail);
+                var result = await _rateDetailsService.SaveAsync(applicationIdentity, actor.UserId, rateDetail);
                 return result;
             });
         }
