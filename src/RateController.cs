@@ -43,7 +43,6 @@ namespace GALREVAN.RatingService.Apis
         {
             return await ExecuteFunction(async (actor, applicationId) =>
             {
-                var applicationIdentity = applicationId ?? actor.ApplicationId;
                 var result = await _rateDetailsService.FindAsync(id);
                 return result;
             });
