@@ -65,7 +65,7 @@ namespace GALREVAN.Framework.ApiUtils.Utils
 
         public Guid? GetApplicationId(HttpRequest request)
         {
-            return Guid.TryParse(request.Query["applicationId"], out var applicationId) ? applicationId : (Guid?)null;
+            return Guid.TryParse(request.Query["applicationId"], out var applicationId) ? applicationId : null;
         }
     }
 }
